@@ -168,7 +168,7 @@ public sealed class SchwabPositionsCsvImporter : IPortfolioImporter
         return new PortfolioImportResult(Format, positions, warnings, skippedRowCount);
     }
 
-    private static List<string[]> ReadCsvRows(string filePath, int? maxRows = null)
+    internal static List<string[]> ReadCsvRows(string filePath, int? maxRows = null)
     {
         var rows = new List<string[]>();
 
@@ -295,7 +295,7 @@ public sealed class SchwabPositionsCsvImporter : IPortfolioImporter
         return false;
     }
 
-    private static bool TryParseDecimal(string? rawValue, out decimal value)
+    internal static bool TryParseDecimal(string? rawValue, out decimal value)
     {
         value = 0m;
 
@@ -336,7 +336,7 @@ public sealed class SchwabPositionsCsvImporter : IPortfolioImporter
         return false;
     }
 
-    private static bool TryParseLocalDate(string? rawValue, out LocalDate localDate)
+    internal static bool TryParseLocalDate(string? rawValue, out LocalDate localDate)
     {
         var value = rawValue?.Trim() ?? string.Empty;
 
