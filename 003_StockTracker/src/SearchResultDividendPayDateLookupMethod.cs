@@ -197,7 +197,7 @@ public sealed class SearchResultDividendPayDateLookupMethod : IDividendPayDateLo
     {
         date = default;
 
-        if (value is not IDictionary<string, object?> dictionary || !dictionary.TryGetValue(key, out object? dateObj) || dateObj is null)
+        if (value is not IDictionary<string, string> dictionary || !dictionary.TryGetValue(key, out string? dateObj) || dateObj is null)
         {
             return false;
         }

@@ -53,7 +53,8 @@ public sealed class SpreadsheetPositionsImporter : IPortfolioImporter
         ["dividendfrequency"] = SpreadsheetPositionField.DividendSchedule,
         ["dividenddate"] = SpreadsheetPositionField.DividendDate,
         ["exdivexdividenddate"] = SpreadsheetPositionField.DividendDate,
-        ["quotetype"] = SpreadsheetPositionField.QuoteType
+        ["quotetype"] = SpreadsheetPositionField.QuoteType,
+        ["assettype"] = SpreadsheetPositionField.QuoteType
     };
 
     private readonly string[] extensions;
