@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
+using Shared;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
