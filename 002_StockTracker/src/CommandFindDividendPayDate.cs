@@ -25,7 +25,7 @@ public class CommandFindDividendPayDate : CommandBase
 	{
 		var pos = GetPosition(parameter);
 		// Only Yahoo-quoted positions qualify, and only one lookup may run at a time.
-		return pos != null && pos.QuoteType == QuoteProviderType.Yahoo && !Model.IsDividendPayDateLookupInProgress;
+		return pos != null && pos.QuoteType == QuoteProviderType.Stock && !Model.IsDividendPayDateLookupInProgress;
 	}
 
 	public override void Execute(object? parameter)
@@ -157,7 +157,7 @@ public class CommandFindDividendPayDate : CommandBase
 	{
 		return confidence switch
 		{
-			DividendPayDateLookupConfidence.StructuredData => "exact",
+			DividendPayDateLookupConfidence.Exact => "exact",
 			DividendPayDateLookupConfidence.Suggested => "suggested",
 			_ => "estimated"
 		};

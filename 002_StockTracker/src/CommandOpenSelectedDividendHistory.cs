@@ -13,7 +13,7 @@ public class CommandOpenSelectedDividendHistory : CommandBase
 	public override bool CanExecute(object? parameter)
 	{
 		var pos = GetPosition(parameter);
-		if (pos != null && pos.QuoteType == QuoteProviderType.Yahoo)
+		if (pos != null && pos.QuoteType == QuoteProviderType.Stock)
 		{
 			return true;
 		}

@@ -29,7 +29,7 @@ public class CommandOpenSymbolInBrowser : CommandBase
 			var symbol = pos.Symbol;
 			// The symbol is inserted here without URL escaping.
 			var url = "https://finance.yahoo.com/quote/" + symbol + "/";
-			if (pos.QuoteType == QuoteProviderType.Coinbase)
+			if (pos.QuoteType == QuoteProviderType.Crypto)
 			{
 				url = "https://www.coindesk.com/price/" + symbol;
 			}

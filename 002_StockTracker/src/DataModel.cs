@@ -263,7 +263,7 @@ namespace StockTracker {
             }
         }
 
-        private static string AppDataFolder {
+        internal static string AppDataFolder {
             get {
                 string LocalApplicationData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "StockTracker");
                 if (!Directory.Exists(LocalApplicationData))

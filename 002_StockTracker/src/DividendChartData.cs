@@ -154,7 +154,7 @@ internal static class DividendChartDataBuilder
                 totals,
                 BuildPoints("Total", totals, totalPayments, dayNumbers, start, isTotal: true),
                 isTotal: true,
-                color: ScottPlot.Color.FromHex("#E5E7EB"),
+                plotColor: ScottPlot.Color.FromHex("#E5E7EB"),
                 paymentsByDay: totalPayments));
 
             foreach (var item in positionSeries)
@@ -239,7 +239,7 @@ internal static class DividendChartDataBuilder
                     start.ToDateTimeUnspecified(),
                     isTotal: false),
                 isTotal: false,
-                color: GetSeriesColor(colorIndex++),
+                plotColor: GetSeriesColor(colorIndex++),
                 paymentsByDay: paymentDetails[item.Key]);
         }
     }
@@ -332,17 +332,17 @@ internal static class DividendChartDataBuilder
     /// </summary>
     internal static bool HasPlottableDividend(Position position) =>
         position != null &&
-        position.QuoteType == QuoteProviderType.Yahoo &&
+        position.QuoteType == QuoteProviderType.Stock &&
         !string.IsNullOrWhiteSpace(position.Symbol) &&
         position.DividendSchedule != DividendPaymentSchedule.None &&
-        position.DividendSchedule != DividendPaymentSchedule.Special &&
+        position.DividendSchedule != DividendPaymentSchedule.Irregularly &&
         position.MonthlyDividendPerShare > 0 &&
         position.Shares > 0 &&
         position.DividendDate != LocalDate.MinIsoValue;
 
     private static IEnumerable<LocalDate> GetPaymentDates(Position position, LocalDate start, LocalDate end)
     {
-        if (position.DividendSchedule == DividendPaymentSchedule.Special)
+        if (position.DividendSchedule == DividendPaymentSchedule.Irregularly)
         {
             if (position.DividendDate >= start && position.DividendDate <= end)
                 yield return position.DividendDate;
@@ -378,8 +378,8 @@ internal static class DividendChartDataBuilder
     {
         DividendPaymentSchedule.Monthly => 1,
         DividendPaymentSchedule.Quarterly => 3,
-        DividendPaymentSchedule.SemiAnnual => 6,
-        DividendPaymentSchedule.Annual => 12,
+        DividendPaymentSchedule.Semiannually => 6,
+        DividendPaymentSchedule.Yearly => 12,
         _ => 0
     };
 

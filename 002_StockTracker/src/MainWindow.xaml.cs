@@ -35,11 +35,11 @@ public partial class MainWindow : Window
             MessageBoxResult result = AppMessageWindow.Confirm(
                 owner: this,
                 title: "Positions Not Saved",
-                message: "Positions have not been saved.",
-                body: "Exit without saving?",
+                header: "Positions have not been saved.",
+                message: "Exit without saving?",
                 MessageBoxButton.OKCancel,
-                yesButtonText: "Exit Without Saving",
-                noButtonText: "Cancel Exit");
+                primaryButtonText: "Exit Without Saving",
+                secondaryButtonText: "Cancel Exit");
 
             if (result == MessageBoxResult.Cancel)
             {

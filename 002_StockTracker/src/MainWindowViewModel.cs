@@ -348,7 +348,7 @@ namespace StockTracker
       {
          // Outside Prod, the environment's display name is added in parentheses so non-production
          // windows can be told apart.
-         string windowTitle = releaseEnvironment.Kind == StockTrackerReleaseEnvironmentKind.Prod
+         string windowTitle = releaseEnvironment.Kind == StockTrackerReleaseEnvironmentKind.Production
             ? "StockTracker"
             : $"StockTracker ({releaseEnvironment.DisplayName})";
 

@@ -294,19 +294,19 @@ internal static class PortfolioChartDataBuilder
             .ToList();
 
         return new PortfolioChartData(
-            Title: "Income Efficiency Scatter",
-            XLabel: "Current Value",
-            YLabel: "Yearly Dividend Income",
-            CategoryLabels: [],
-            Bars: [],
-            Points: points,
-            Legend:
+            title: "Income Efficiency Scatter",
+            xLabel: "Current Value",
+            yLabel: "Yearly Dividend Income",
+            symbols: [],
+            bars: [],
+            points: points,
+            legend:
             [
                 new PortfolioChartLegendItem("Holding", DividendColor),
             ],
-            SummaryText: $"{points.Count} dividend holdings",
-            EmptyText: "No holdings with current value and dividend income to chart.",
-            IsPointChart: true);
+            summaryText: $"{points.Count} dividend holdings",
+            emptyText: "No holdings with current value and dividend income to chart.",
+            isScatter: true);
     }
 
     /// <summary>
@@ -338,19 +338,19 @@ internal static class PortfolioChartDataBuilder
             .ToList();
 
         return new PortfolioChartData(
-            Title: title,
-            XLabel: "Symbol",
-            YLabel: yLabel,
-            CategoryLabels: holdings.Select(holding => holding.Symbol).ToArray(),
-            Bars: bars,
-            Points: [],
-            Legend:
+            title: title,
+            xLabel: "Symbol",
+            yLabel: yLabel,
+            symbols: holdings.Select(holding => holding.Symbol).ToArray(),
+            bars: bars,
+            points: [],
+            legend:
             [
                 new PortfolioChartLegendItem(legendName, color),
             ],
-            SummaryText: summaryText,
-            EmptyText: emptyText,
-            IsPointChart: false);
+            summaryText: summaryText,
+            emptyText: emptyText,
+            isScatter: false);
     }
 
     /// <summary>
@@ -382,20 +382,20 @@ internal static class PortfolioChartDataBuilder
             .ToList();
 
         return new PortfolioChartData(
-            Title: title,
-            XLabel: "Symbol",
-            YLabel: yLabel,
-            CategoryLabels: holdings.Select(holding => holding.Symbol).ToArray(),
-            Bars: bars,
-            Points: [],
-            Legend:
+            title: title,
+            xLabel: "Symbol",
+            yLabel: yLabel,
+            symbols: holdings.Select(holding => holding.Symbol).ToArray(),
+            bars: bars,
+            points: [],
+            legend:
             [
                 new PortfolioChartLegendItem("Gain", PositiveColor),
                 new PortfolioChartLegendItem("Loss", NegativeColor),
             ],
-            SummaryText: summaryText,
-            EmptyText: emptyText,
-            IsPointChart: false);
+            summaryText: summaryText,
+            emptyText: emptyText,
+            isScatter: false);
     }
 
     private static PortfolioChartData BuildGroupedBarChart(
@@ -438,16 +438,16 @@ internal static class PortfolioChartDataBuilder
         }
 
         return new PortfolioChartData(
-            Title: title,
-            XLabel: "Symbol",
-            YLabel: yLabel,
-            CategoryLabels: holdings.Select(holding => holding.Symbol).ToArray(),
-            Bars: bars,
-            Points: [],
-            Legend: series.Select(item => new PortfolioChartLegendItem(item.Name, item.Color)).ToArray(),
-            SummaryText: summaryText,
-            EmptyText: emptyText,
-            IsPointChart: false);
+            title: title,
+            xLabel: "Symbol",
+            yLabel: yLabel,
+            symbols: holdings.Select(holding => holding.Symbol).ToArray(),
+            bars: bars,
+            points: [],
+            legend: series.Select(item => new PortfolioChartLegendItem(item.Name, item.Color)).ToArray(),
+            summaryText: summaryText,
+            emptyText: emptyText,
+            isScatter: false);
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using StockTracker.Core.Crypto;
-using StockTracker.Core.Stocks;
 
 namespace StockTracker;
 
