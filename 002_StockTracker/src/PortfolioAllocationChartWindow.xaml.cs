@@ -130,7 +130,7 @@ public partial class PortfolioAllocationChartWindow : Window
         plot.YLabel(data.YLabel);
     }
 
-    private static void ApplyPlotTheme(Plot plot)
+    internal static void ApplyPlotTheme(Plot plot)
     {
         var text = Color.FromHex("#E5E7EB");
         var axis = Color.FromHex("#AAB6C8");
