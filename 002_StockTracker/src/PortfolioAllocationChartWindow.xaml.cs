@@ -39,6 +39,11 @@ public partial class PortfolioAllocationChartWindow : Window
         NativeWindowTheme.UseDarkTitleBar(this);
     }
 
+    private void Close_Click(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+
     protected override void OnClosed(EventArgs e)
     {
         viewModel.PropertyChanged -= ViewModel_PropertyChanged;
