@@ -14,7 +14,9 @@ public partial class App : Application {
     /// Application_Startup.
     /// </summary>
     protected override void OnStartup(StartupEventArgs startupEventArgs) {
-        EnforceSingleInstance();
+        if (!EnforceSingleInstance()) {
+            return;
+        }
         StockTracker.Logging.AppLog.Initialize();
         StockTracker.Logging.AppLog.CreateLogger<App>().LogInformation("StockTracker started.");
         base.OnStartup(startupEventArgs);
@@ -44,7 +46,7 @@ public partial class App : Application {
         _dataModel.ShowStartupFreeModeLimitDialogIfNeeded();
     }
 
-    private void EnforceSingleInstance() {
+    private bool EnforceSingleInstance() {
         // The mutex is owned from creation, and the static field keeps it alive for the whole
         // process. Every instance must use the same name to find the others.
         _singleInstanceMutex = new Mutex(true, "StockTrackerSingleInstanceMutex_D199414D-8B4C-41D2-8353-28B6BF2894F4", out bool instance_created);
@@ -53,6 +55,7 @@ public partial class App : Application {
             SingleInstanceActivation.RequestExistingInstanceActivation();
             this.Shutdown();
         }
+        return instance_created;
     }
 
     protected override void OnExit(ExitEventArgs e) {

@@ -738,6 +738,7 @@ namespace StockTracker {
             }
 
             Positions.Clear();
+            RefreshTotals();
             HasCryptoPositions = false;
             PositionsFilePath = "";
             NotifyLicenseLimitPropertiesChanged();
