@@ -111,6 +111,8 @@ public partial class PortfolioAllocationChartWindow : Window
 
     private static void RenderScatter(Plot plot, PortfolioChartData data)
     {
+        // A bar chart shown before leaves its symbol ticks on the axis; the scatter's x axis is numeric.
+        plot.Axes.Bottom.TickGenerator = new ScottPlot.TickGenerators.NumericAutomatic();
         // With no points nothing is added, and the window's empty-state overlay covers the chart.
         if (data.Points.Count == 0)
             return;
