@@ -327,7 +327,7 @@ internal static class DividendChartDataBuilder
     }
 
     /// <summary>
-    /// A holding is eligible only for the Yahoo provider, with a symbol, a regular schedule,
+    /// A holding is eligible only for stock quotes, with a symbol, a regular schedule,
     /// positive monthly dividend and shares, and a set dividend date.
     /// </summary>
     internal static bool HasPlottableDividend(Position position) =>
