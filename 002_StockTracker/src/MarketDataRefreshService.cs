@@ -170,13 +170,13 @@ internal sealed class MarketDataRefreshService : IMarketDataRefreshService
             return;
         }
 
-        position.DividendDay = quoteDividendDate.Day;
         // Quarter month is derived only for quarterly schedules; other schedules keep just the
-        // day.
+        // day. The month is set first so that the day is clamped to that month's length.
         if (position.DividendSchedule == DividendPaymentSchedule.Quarterly)
         {
             position.DividendQuarterMonth = DateUtils.QuarterMonthFromYearMonth(quoteDividendDate.Month);
         }
+        position.DividendDay = quoteDividendDate.Day;
     }
 
     private sealed class QuoteFetchResult

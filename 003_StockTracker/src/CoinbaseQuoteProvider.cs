@@ -9,8 +9,7 @@ namespace StockTracker.Core.Crypto;
 /// <summary>
 /// Gets crypto prices from Coinbase's public product statistics, which need no account. A symbol
 /// such as BTC is quoted in U.S. dollars as BTC-USD; a symbol that already names a pair is used as
-/// it is. The environment variable COINBASE_API_BASE_URL, or the HttpClient's BaseAddress,
-/// replaces the service address.
+/// it is. The HttpClient's BaseAddress, where set, replaces the service address.
 /// </summary>
 public class CoinbaseQuoteProvider : IQuoteProvider
 {
@@ -43,9 +42,7 @@ Cons: only coins traded on Coinbase are available, and as crypto trades around t
     /// </summary>
     public async Task<Dictionary<string, Quote>> GetQuotes(ObservableCollection<Position> positions, ProviderCredentialSet credentials)
     {
-        var baseAddress = new Uri(Environment.GetEnvironmentVariable("COINBASE_API_BASE_URL")
-            ?? httpClient.BaseAddress?.ToString()
-            ?? DefaultBaseUrl);
+        var baseAddress = httpClient.BaseAddress ?? new Uri(DefaultBaseUrl);
         var quotes = new Dictionary<string, Quote>();
 
         foreach (var symbol in positions.Select(position => position.Symbol).Distinct())

@@ -66,7 +66,7 @@ public static class DividendPaymentDateCalculator
         };
     }
 
-    private static LocalDate CreateClampedDate(int year, int month, int day)
+    internal static LocalDate CreateClampedDate(int year, int month, int day)
     {
         int daysInMonth = CalendarSystem.Iso.GetDaysInMonth(year, month);
         return new LocalDate(year, month, Math.Min(day, daysInMonth));

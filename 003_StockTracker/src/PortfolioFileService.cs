@@ -17,8 +17,17 @@ public sealed class PortfolioFileService : IPortfolioFileService
 
     public PortfolioFileLoadResult Load(string path, Version runningVersion)
     {
-        var migrated = MigrateLegacySchema(path, runningVersion);
-        return new PortfolioFileLoadResult(SavedPositions.Load(path).Positions, migrated);
+        var document = JsonNode.Parse(File.ReadAllText(path));
+        var migrated = MigrateLegacySchema(document);
+        var saved = document.Deserialize<SavedPositions>(SavedPositions.JsonOpts)
+                    ?? throw new InvalidDataException($"Unable to load saved positions from '{path}'.");
+        if (migrated)
+        {
+            saved.Version = runningVersion;
+            saved.Save(path);
+        }
+
+        return new PortfolioFileLoadResult(saved.Positions, migrated);
     }
 
     /// <summary>
@@ -26,9 +35,8 @@ public sealed class PortfolioFileService : IPortfolioFileService
     /// dividend as a day of the month plus a month of the quarter. Such a file is rewritten in the
     /// current form, stamped with the running version; a current file is left untouched.
     /// </summary>
-    private static bool MigrateLegacySchema(string path, Version runningVersion)
+    private static bool MigrateLegacySchema(JsonNode document)
     {
-        var document = JsonNode.Parse(File.ReadAllText(path));
         var migrated = false;
 
         foreach (var item in (document?["Positions"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
@@ -50,12 +58,6 @@ public sealed class PortfolioFileService : IPortfolioFileService
                 item["DividendDate"] = JsonSerializer.SerializeToNode(position.DividendDate, SavedPositions.JsonOpts);
                 migrated = true;
             }
-        }
-
-        if (migrated)
-        {
-            var saved = document.Deserialize<SavedPositions>(SavedPositions.JsonOpts)!;
-            new SavedPositions(runningVersion, saved.Positions).Save(path);
         }
 
         return migrated;

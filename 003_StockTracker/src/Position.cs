@@ -167,7 +167,7 @@ public class Position : INotifyPropertyChanged
     public int DividendDay
     {
         get => DividendDate.Day;
-        set => DividendDate = ClampedDate(DividendDate.Year, DividendDate.Month, value);
+        set => DividendDate = DividendPaymentDateCalculator.CreateClampedDate(DividendDate.Year, DividendDate.Month, Math.Max(value, 1));
     }
 
     /// <summary>
@@ -177,7 +177,7 @@ public class Position : INotifyPropertyChanged
     public QuarterMonth DividendQuarterMonth
     {
         get => DateUtils.QuarterMonthFromYearMonth(DividendDate.Month);
-        set => DividendDate = ClampedDate(
+        set => DividendDate = DividendPaymentDateCalculator.CreateClampedDate(
             DateTime.Now.Year,
             DateUtils.YearMonthFromQuarterMonth(DateUtils.CurrentQuarter(), value),
             DividendDate.Day);
@@ -236,11 +236,6 @@ public class Position : INotifyPropertyChanged
         nameof(DividendPerShare), nameof(YearlyDividendPerShare), nameof(YearlyDividend),
         nameof(DividendPerSharePerSecond), nameof(Yield), nameof(YieldOnCost)
     };
-
-    private static LocalDate ClampedDate(int year, int month, int day)
-    {
-        return new LocalDate(year, month, Math.Clamp(day, 1, CalendarSystem.Iso.GetDaysInMonth(year, month)));
-    }
 
     /// <summary>
     /// Stores a changed value and raises its name and the names computed from it.

@@ -45,7 +45,7 @@ public sealed class ProviderCredentialFileStore : IProviderCredentialStore
     public async Task<bool> HasCredentialsAsync(string providerId)
     {
         var credentials = await GetAsync(providerId);
-        return credentials?.Values.Values.Any(value => !string.IsNullOrWhiteSpace(value)) == true;
+        return credentials?.Values.Keys.Any(credentials.HasValue) == true;
     }
 
     private async Task<Dictionary<string, ProviderCredentialSet>> ReadAllAsync()

@@ -92,12 +92,12 @@ public class AppServicesTests
     [Fact]
     public async Task MarketDataRefreshAppliesQuotesAndRecordsDuplicatesAndMissingSymbols()
     {
-        var stock = new Position { Symbol = "AAA", DividendSchedule = DividendPaymentSchedule.Quarterly, DividendDate = new LocalDate(2025, 1, 10) };
+        var stock = new Position { Symbol = "AAA", DividendSchedule = DividendPaymentSchedule.Quarterly, DividendDate = new LocalDate(2025, 2, 10) };
         var crypto = new Position { Symbol = "BTC", QuoteType = QuoteProviderType.Crypto };
         var missing = new Position { Symbol = "ZZZ" };
         var stockProvider = new TestQuoteProvider(new()
         {
-            ["AAA"] = new Quote(10m, 9m) { dividendDate = new LocalDate(2025, 5, 20) },
+            ["AAA"] = new Quote(10m, 9m) { dividendDate = new LocalDate(2025, 5, 30) },
             ["BTC"] = new Quote(1m, 1m)
         });
         var cryptoProvider = new TestQuoteProvider(new() { ["BTC"] = new Quote(50000m, 49000m) });
@@ -106,7 +106,9 @@ public class AppServicesTests
             new ObservableCollection<Position> { stock, crypto, missing }, stockProvider, cryptoProvider, new EmptyCredentialStore());
 
         Assert.Equal((10m, 9m), (stock.CurrentPrice, stock.PreviousClose));
-        Assert.Equal((20, QuarterMonth.Second), (stock.DividendDay, stock.DividendQuarterMonth));
+        // The day is clamped to the new month (this quarter's second), not to February.
+        int month = DateUtils.YearMonthFromQuarterMonth(DateUtils.CurrentQuarter(), QuarterMonth.Second);
+        Assert.Equal((Math.Min(30, DateTime.DaysInMonth(DateTime.Now.Year, month)), month), (stock.DividendDay, stock.DividendDate.Month));
         Assert.Equal(new[] { "BTC" }, result.DuplicateSymbols);
         Assert.Equal(new[] { "ZZZ" }, result.MissingSymbols);
         Assert.Empty(result.ProviderFailures);

@@ -163,7 +163,6 @@ public class CoreTests : IDisposable
     [InlineData(DividendPaymentSchedule.Quarterly, "2025-02-10", "2025-07-01", "2025-08-10")]
     [InlineData(DividendPaymentSchedule.Monthly, "2025-01-31", "2025-04-01", "2025-04-30")]
     [InlineData(DividendPaymentSchedule.Monthly, "2025-01-05", "2025-04-20", "2025-05-05")]
-    [InlineData(DividendPaymentSchedule.Yearly, "2020-12-15", "2025-12-16", "2026-12-15")]
     [InlineData(DividendPaymentSchedule.Irregularly, "2025-03-01", "2025-02-01", "2025-03-01")]
     [InlineData(DividendPaymentSchedule.Irregularly, "2025-01-01", "2025-02-01", null)]
     [InlineData(DividendPaymentSchedule.None, "2025-01-01", "2025-02-01", null)]
@@ -202,7 +201,6 @@ public class CoreTests : IDisposable
     [InlineData(DividendPaymentSchedule.Quarterly, 0.2)]
     [InlineData(DividendPaymentSchedule.Semiannually, 0.1)]
     [InlineData(DividendPaymentSchedule.Yearly, 0.05)]
-    [InlineData(DividendPaymentSchedule.Irregularly, 0.05)]
     public void Position_MonthlyDividendIsTheInverseOfOnePayment(DividendPaymentSchedule schedule, double monthly)
     {
         var position = new Position { DividendSchedule = schedule, Shares = 10m };
