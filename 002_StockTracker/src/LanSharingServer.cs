@@ -130,7 +130,6 @@ internal sealed class LanSharingServer : IDisposable
         }
         catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
         {
-            StopListeners();
             port = Listen(addresses, 0);
         }
 
@@ -144,16 +143,25 @@ internal sealed class LanSharingServer : IDisposable
     }
 
     /// <summary>
-    /// Port 0 lets the first listener take a free port, which the other addresses then share.
+    /// Port 0 lets the first listener take a free port, which the other addresses then share. A
+    /// failure stops the listeners already started.
     /// </summary>
     private int Listen(IReadOnlyList<string> addresses, int port)
     {
-        foreach (string address in addresses)
+        try
         {
-            var listener = new TcpListener(IPAddress.Parse(address), port);
-            _listeners.Add(listener);
-            listener.Start();
-            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            foreach (string address in addresses)
+            {
+                var listener = new TcpListener(IPAddress.Parse(address), port);
+                _listeners.Add(listener);
+                listener.Start();
+                port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            }
+        }
+        catch
+        {
+            StopListeners();
+            throw;
         }
 
         return port;

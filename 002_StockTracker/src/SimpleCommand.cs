@@ -1,12 +1,9 @@
-using System.Windows;
-using System.Windows.Input;
-
 namespace StockTracker;
 
 /// <summary>
 /// A command made of a delegate to run and an optional delegate deciding whether it can run.
 /// </summary>
-public class SimpleCommand : ICommand
+public class SimpleCommand : CommandBase
 {
     private readonly Action<object?> _execute;
     private readonly Func<object?, bool>? _canExecute;
@@ -17,18 +14,7 @@ public class SimpleCommand : ICommand
         _canExecute = canExecute;
     }
 
-    public event EventHandler? CanExecuteChanged;
+    public override bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
 
-    public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
-
-    public void Execute(object? parameter) => _execute(parameter);
-
-    /// <summary>
-    /// Raised through the dispatcher, as CommandBase does, so bound controls update on the UI thread.
-    /// </summary>
-    public void RaiseCanExecuteChanged()
-    {
-        if (CanExecuteChanged != null && Application.Current != null)
-            Application.Current.Dispatcher.Invoke(() => CanExecuteChanged?.Invoke(this, EventArgs.Empty));
-    }
+    public override void Execute(object? parameter) => _execute(parameter);
 }

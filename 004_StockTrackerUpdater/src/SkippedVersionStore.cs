@@ -10,13 +10,14 @@ namespace StockTracker.Updater;
 /// </summary>
 internal sealed class SkippedVersionStore
 {
-    private readonly string? settingsFilePath;
+    private readonly string settingsFilePath;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="SkippedVersionStore"/> class that writes to
     /// <see cref="UpdaterPaths.SettingsFilePath"/>.
     /// </summary>
     public SkippedVersionStore()
+        : this(UpdaterPaths.SettingsFilePath)
     {
     }
 
@@ -34,7 +35,7 @@ internal sealed class SkippedVersionStore
     /// </summary>
     public void SkipVersion(Version version)
     {
-        string path = this.settingsFilePath ?? UpdaterPaths.SettingsFilePath;
+        string path = this.settingsFilePath;
         // An unreadable settings file throws rather than being replaced, so no setting is lost.
         JsonObject settings = File.Exists(path)
             ? JsonNode.Parse(File.ReadAllText(path))?.AsObject() ?? new JsonObject()
