@@ -29,6 +29,8 @@ public partial class App : Application {
         DispatcherUnhandledException += DispatcherExceptionHandler;
         TaskScheduler.UnobservedTaskException += UnobservedTaskExceptionHandler;
         ProcessArgs(startupEventArgs.Args);
+        // An error dialog shown while the model starts must not end the app when it closes.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         _dataModel = new DataModel();
         // FirstLaunch is posted only when IsVeryFirstRun reports true. Launch is posted on every
         // start.
@@ -43,6 +45,7 @@ public partial class App : Application {
         var mainWindow = new MainWindow(_mainWindowViewModel);
         MainWindow = mainWindow;
         mainWindow.Show();
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
         _dataModel.ShowStartupFreeModeLimitDialogIfNeeded();
     }
 

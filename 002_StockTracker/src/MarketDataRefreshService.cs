@@ -171,7 +171,7 @@ internal sealed class MarketDataRefreshService : IMarketDataRefreshService
         }
 
         // Quarter month is derived only for quarterly schedules; other schedules keep just the
-        // day. The month is set first so that the day is clamped to that month's length.
+        // day. The month is set first so that the day is placed in that month's cycle.
         if (position.DividendSchedule == DividendPaymentSchedule.Quarterly)
         {
             position.DividendQuarterMonth = DateUtils.QuarterMonthFromYearMonth(quoteDividendDate.Month);

@@ -161,13 +161,25 @@ public class Position : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Moves the dividend date to this day of its month, clamped to the month's length.
+    /// Moves the dividend date to this day of its month. Where that month is too short, the date
+    /// moves back by whole payment intervals to a month of the cycle that has the day; it is
+    /// clamped to the month's length only when no month of the cycle has it.
     /// </summary>
     [JsonIgnore]
     public int DividendDay
     {
         get => DividendDate.Day;
-        set => DividendDate = DividendPaymentDateCalculator.CreateClampedDate(DividendDate.Year, DividendDate.Month, Math.Max(value, 1));
+        set
+        {
+            var date = DividendDate;
+            var interval = MonthsBetweenPayments(DividendSchedule);
+            for (var step = 1; step < 12 / interval && value > CalendarSystem.Iso.GetDaysInMonth(date.Year, date.Month); step++)
+            {
+                date = date.PlusMonths(-interval);
+            }
+
+            DividendDate = DividendPaymentDateCalculator.CreateClampedDate(date.Year, date.Month, Math.Max(value, 1));
+        }
     }
 
     /// <summary>

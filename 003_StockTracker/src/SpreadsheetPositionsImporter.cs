@@ -250,6 +250,16 @@ public sealed class SpreadsheetPositionsImporter : IPortfolioImporter
             .Elements<SharedStringItem>()
             .Select(item => item.InnerText)
             .ToArray() ?? Array.Empty<string>();
+        // Style indexes whose number format shows a percent: built-in 9 (0%) and 10 (0.00%), or a
+        // custom format with "%".
+        var stylesheet = workbookPart.WorkbookStylesPart?.Stylesheet;
+        var customPercentFormats = stylesheet?.NumberingFormats?.Elements<NumberingFormat>()
+            .Where(format => format.FormatCode?.Value?.Contains('%') == true)
+            .Select(format => format.NumberFormatId?.Value)
+            .ToHashSet() ?? new HashSet<uint?>();
+        var percentStyles = stylesheet?.CellFormats?.Elements<CellFormat>()
+            .Select(format => format.NumberFormatId?.Value is 9 or 10 || customPercentFormats.Contains(format.NumberFormatId?.Value))
+            .ToArray() ?? Array.Empty<bool>();
 
         var sheets = new List<SpreadsheetImportSheet>();
         foreach (var sheet in workbookPart.Workbook.Descendants<Sheet>())
@@ -269,7 +279,7 @@ public sealed class SpreadsheetPositionsImporter : IPortfolioImporter
                         values.Add(string.Empty);
                     }
 
-                    values.Add(GetCellText(cell, sharedStrings));
+                    values.Add(GetCellText(cell, sharedStrings, percentStyles));
                 }
 
                 rows.Add(values.ToArray());
@@ -281,11 +291,24 @@ public sealed class SpreadsheetPositionsImporter : IPortfolioImporter
         return sheets;
     }
 
-    private static string GetCellText(Cell cell, string[] sharedStrings)
+    /// <summary>
+    /// A number is given in plain form, as the cell shows it: 5.0000000000000002E-5 as
+    /// 0.000050000000000000002, and a percent cell's 0.04 as "4.00%".
+    /// </summary>
+    private static string GetCellText(Cell cell, string[] sharedStrings, bool[] percentStyles)
     {
         if (cell.DataType?.Value == CellValues.SharedString)
         {
             return sharedStrings[int.Parse(cell.CellValue!.Text, CultureInfo.InvariantCulture)];
+        }
+
+        if ((cell.DataType == null || cell.DataType.Value == CellValues.Number) &&
+            decimal.TryParse(cell.CellValue?.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
+        {
+            var style = cell.StyleIndex?.Value ?? 0;
+            return style < percentStyles.Length && percentStyles[style]
+                ? (number * 100m).ToString(CultureInfo.InvariantCulture) + "%"
+                : number.ToString(CultureInfo.InvariantCulture);
         }
 
         return cell.DataType?.Value == CellValues.InlineString

@@ -93,22 +93,24 @@ public class AppServicesTests
     public async Task MarketDataRefreshAppliesQuotesAndRecordsDuplicatesAndMissingSymbols()
     {
         var stock = new Position { Symbol = "AAA", DividendSchedule = DividendPaymentSchedule.Quarterly, DividendDate = new LocalDate(2025, 2, 10) };
+        var monthly = new Position { Symbol = "SWVXX", DividendSchedule = DividendPaymentSchedule.Monthly, DividendDate = new LocalDate(2025, 2, 10) };
         var crypto = new Position { Symbol = "BTC", QuoteType = QuoteProviderType.Crypto };
         var missing = new Position { Symbol = "ZZZ" };
         var stockProvider = new TestQuoteProvider(new()
         {
-            ["AAA"] = new Quote(10m, 9m) { dividendDate = new LocalDate(2025, 5, 30) },
+            ["AAA"] = new Quote(10m, 9m) { dividendDate = new LocalDate(2025, 8, 31) },
+            ["SWVXX"] = new Quote(1m, 1m) { dividendDate = new LocalDate(2025, 5, 30) },
             ["BTC"] = new Quote(1m, 1m)
         });
         var cryptoProvider = new TestQuoteProvider(new() { ["BTC"] = new Quote(50000m, 49000m) });
 
         MarketDataRefreshResult result = await new MarketDataRefreshService().RefreshAsync(
-            new ObservableCollection<Position> { stock, crypto, missing }, stockProvider, cryptoProvider, new EmptyCredentialStore());
+            new ObservableCollection<Position> { stock, monthly, crypto, missing }, stockProvider, cryptoProvider, new EmptyCredentialStore());
 
         Assert.Equal((10m, 9m), (stock.CurrentPrice, stock.PreviousClose));
-        // The day is clamped to the new month (this quarter's second), not to February.
-        int month = DateUtils.YearMonthFromQuarterMonth(DateUtils.CurrentQuarter(), QuarterMonth.Second);
-        Assert.Equal((Math.Min(30, DateTime.DaysInMonth(DateTime.Now.Year, month)), month), (stock.DividendDay, stock.DividendDate.Month));
+        // The quote's day is kept in a month of the position's cycle, never cut to a short month's.
+        Assert.Equal((31, QuarterMonth.Second), (stock.DividendDay, stock.DividendQuarterMonth));
+        Assert.Equal(new LocalDate(2025, 1, 30), monthly.DividendDate);
         Assert.Equal(new[] { "BTC" }, result.DuplicateSymbols);
         Assert.Equal(new[] { "ZZZ" }, result.MissingSymbols);
         Assert.Empty(result.ProviderFailures);

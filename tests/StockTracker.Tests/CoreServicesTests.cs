@@ -41,6 +41,19 @@ public sealed class CoreServicesTests : IDisposable
         Assert.Equal(("XYZ", 10m, 50.5m, 100m, 0.25m), (position.Symbol, position.Shares, position.CurrentPrice, position.PurchasePrice, position.MonthlyDividendPerShare));
         Assert.Equal((DividendPaymentSchedule.Quarterly, new LocalDate(2026, 3, 15)), (position.DividendSchedule, position.DividendDate));
         Assert.Equal(1, result.SkippedRows);
+
+        // A percent cell stores 0.04 for 4 %; Excel writes small numbers in exponent form.
+        path = Path.Combine(folder, "percent.xlsx");
+        WriteWorkbook(path, ("Holdings", new[]
+        {
+            new object[] { "Symbol", "Shares", "Price", "Dividend Yield" },
+            new object[] { "AAA", 1, 27.5, new Cell { CellValue = new CellValue("0.04"), StyleIndex = 1 } },
+            new object[] { "BBB", 1, 27.5, new Cell { CellValue = new CellValue("0.04"), StyleIndex = 2 } },
+            new object[] { "BTC", new Cell { CellValue = new CellValue("5.0000000000000002E-5") }, 90000 }
+        }));
+        var positions = PortfolioImporterRegistry.Import(path, XlsxImporter).Positions;
+        Assert.Equal(new[] { 1.1m, 1.1m }, positions.Take(2).Select(position => Math.Round(position.YearlyDividendPerShare, 4)));
+        Assert.Equal(("BTC", 0.00005m), (positions[2].Symbol, Math.Round(positions[2].Shares, 10)));
     }
 
     [Fact]
@@ -174,6 +187,9 @@ public sealed class CoreServicesTests : IDisposable
         using var document = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook);
         var workbookPart = document.AddWorkbookPart();
         workbookPart.Workbook = new Workbook(new Sheets());
+        workbookPart.AddNewPart<WorkbookStylesPart>().Stylesheet = new Stylesheet(
+            new NumberingFormats(new NumberingFormat { NumberFormatId = 164, FormatCode = "0.0%" }),
+            new CellFormats(new CellFormat(), new CellFormat { NumberFormatId = 10 }, new CellFormat { NumberFormatId = 164 }));
         var sharedStrings = new SharedStringTable();
         workbookPart.AddNewPart<SharedStringTablePart>().SharedStringTable = sharedStrings;
         foreach (var (name, rows) in sheets)
@@ -190,14 +206,15 @@ public sealed class CoreServicesTests : IDisposable
                         continue;
                     }
 
-                    var cell = new Cell { CellReference = $"{(char)('A' + column)}{rowIndex + 1}" };
+                    var cell = value as Cell ?? new Cell();
+                    cell.CellReference = $"{(char)('A' + column)}{rowIndex + 1}";
                     if (value is string text)
                     {
                         sharedStrings.AppendChild(new SharedStringItem(new Text(text)));
                         cell.DataType = CellValues.SharedString;
                         cell.CellValue = new CellValue(sharedStrings.ChildElements.Count - 1);
                     }
-                    else
+                    else if (value is not Cell)
                     {
                         cell.CellValue = new CellValue(Convert.ToDecimal(value));
                     }
