@@ -26,8 +26,7 @@ public class CommandOpenSymbolInBrowser : CommandBase
 		var pos = GetPosition(parameter);
 		if (pos != null)
 		{
-			var symbol = pos.Symbol;
-			// The symbol is inserted here without URL escaping.
+			var symbol = Uri.EscapeDataString(pos.Symbol);
 			var url = "https://finance.yahoo.com/quote/" + symbol + "/";
 			if (pos.QuoteType == QuoteProviderType.Crypto)
 			{

@@ -129,7 +129,7 @@ namespace StockTracker {
 
             if (dependencies.RunStartupTasks) {
                 InitializeLicenseAndStartupFetchAsync();
-                CheckForUpdate();
+                CheckForUpdate().ContinueWith(task => Logger.LogError(task.Exception, "Update check failed."), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 
@@ -609,9 +609,10 @@ namespace StockTracker {
             }
         }
         private bool InitSettings() {
+            StockTrackerSettings? settings;
             try {
                 // Try to load them first, so defaults can be used if they don't exist
-                StockTrackerSettings? settings = StockTrackerSettings.ReadSettings(SettingsFilePath);
+                settings = StockTrackerSettings.ReadSettings(SettingsFilePath);
                 if (settings != null) {
                     AppSettings = settings;
                 }
@@ -619,7 +620,7 @@ namespace StockTracker {
                 Trace.WriteLine($"{ex}");
                 return false;
             }
-            if (AppSettings == null) {
+            if (settings == null) {
                 Trace.WriteLine("No settings file - creating one using defaults.  ");
 
                 AppSettings = new StockTrackerSettings();
@@ -1172,7 +1173,8 @@ namespace StockTracker {
         }
         private void InitSecondsFromSettings() {
             var timeDiff = DateTime.UtcNow - AppSettings.StartTime;
-            Seconds = Convert.ToUInt32(timeDiff.TotalSeconds);
+            // A start time later than now counts as no time elapsed yet.
+            Seconds = Convert.ToUInt32(Math.Max(0, timeDiff.TotalSeconds));
         }
         #region IDisposable Support
         protected virtual void Dispose(bool disposing) {

@@ -59,11 +59,11 @@ internal class FMPProvider : IQuoteProvider
         {
             if (sb.Length == 0)
             {
-                sb.Append(position.Symbol);
+                sb.Append(Uri.EscapeDataString(position.Symbol));
             }
             else
             {
-                sb.Append($",{position.Symbol}");
+                sb.Append($",{Uri.EscapeDataString(position.Symbol)}");
             }
         }
         string json = await FetchJson(sb.ToString(), credentials.GetValue(ApiKeyField));
@@ -91,8 +91,7 @@ internal class FMPProvider : IQuoteProvider
             var root = doc.RootElement;
 
             // Expects a JSON array. Any non-array root, or an item lacking symbol, previousClose
-            // or price, throws and ends the loop, so quotes parsed before that item are still
-            // returned and later ones are lost.
+            // or price, throws, and the failure is passed on to the caller.
             foreach (var item in root.EnumerateArray())
             {
                 string? ticker = item.GetProperty("symbol").GetString();
@@ -110,6 +109,7 @@ internal class FMPProvider : IQuoteProvider
         catch (Exception e)
         {
             Trace.WriteLine("Exception in ParseQuotes: " + e.Message);
+            throw;
         }
 
         return quotes;
@@ -118,8 +118,8 @@ internal class FMPProvider : IQuoteProvider
     static async Task<string> FetchJson(string symbols, string apiKey)
     {
         Uri baseUrl = new("https://financialmodelingprep.com");
-        // Symbols and key are placed in the query text without escaping, so characters such as '&'
-        // or '#' in either would change the request.
+        // Each symbol is escaped in GetQuotes. The key is placed in the query text without escaping,
+        // so characters such as '&' or '#' in it would change the request.
         Uri relativeUrl = new($"/stable/quote?symbol={symbols}&apikey={apiKey}", UriKind.Relative);
         Uri fullUrl = new(baseUrl, relativeUrl);
 

@@ -64,6 +64,9 @@ public partial class PortfolioAllocationChartWindow : Window
     {
         var plot = PortfolioPlot.Plot;
         plot.Clear();
+        // Clear keeps a bar chart's symbol ticks, so the bottom axis goes back to numeric ticks until
+        // RenderBars sets the new symbols.
+        plot.Axes.Bottom.TickGenerator = new ScottPlot.TickGenerators.NumericAutomatic();
 
         var chartData = viewModel.ChartData;
         ConfigurePlot(plot, chartData);
@@ -111,8 +114,6 @@ public partial class PortfolioAllocationChartWindow : Window
 
     private static void RenderScatter(Plot plot, PortfolioChartData data)
     {
-        // A bar chart shown before leaves its symbol ticks on the axis; the scatter's x axis is numeric.
-        plot.Axes.Bottom.TickGenerator = new ScottPlot.TickGenerators.NumericAutomatic();
         // With no points nothing is added, and the window's empty-state overlay covers the chart.
         if (data.Points.Count == 0)
             return;
