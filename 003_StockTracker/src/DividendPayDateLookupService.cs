@@ -46,12 +46,13 @@ public sealed class DividendPayDateLookupService(
 
         foreach (IDividendPayDateLookupMethod method in methods)
         {
-            // Cancellation is checked between methods; the try below would otherwise swallow an
-            // OperationCanceledException raised inside a method.
+            // Cancellation is checked between methods, so no method starts after the token is
+            // cancelled.
             cancellationToken.ThrowIfCancellationRequested();
 
             // A method that throws is treated like one that found nothing, so one failing source
-            // does not stop the others.
+            // does not stop the others. An OperationCanceledException from the caller's token is
+            // passed on.
             try
             {
                 DividendPayDateLookupResult result = await method.TryLookupAsync(position, cancellationToken);
@@ -60,7 +61,7 @@ public sealed class DividendPayDateLookupService(
                     return result;
                 }
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 // Continue with the next method.
             }
