@@ -369,9 +369,8 @@ internal sealed class UpdateCoordinator
             return InstallerValidationResult.Failure("The update metadata does not include the SHA-256 validation hash yet. StockTracker Updater will not download or install an update until the published metadata includes validation data.");
         }
 
-        // The property pattern fails for null, so only a present zero or negative size is rejected
-        // here.
-        if (metadata.FileSizeBytes is <= 0)
+        // A missing size is rejected as well as a zero or negative one.
+        if (metadata.FileSizeBytes is null or <= 0)
         {
             return InstallerValidationResult.Failure("The update metadata does not include a valid installer file size yet. StockTracker Updater will not download or install an update until the published metadata includes validation data.");
         }
