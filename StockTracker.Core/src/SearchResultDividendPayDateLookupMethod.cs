@@ -197,12 +197,12 @@ public sealed class SearchResultDividendPayDateLookupMethod : IDividendPayDateLo
     {
         date = default;
 
-        if (value is not IDictionary<string, string> dictionary || !dictionary.TryGetValue(key, out string? dateObj) || dateObj is null)
+        if (value is not IDictionary<string, string> dictionary || !dictionary.TryGetValue(key, out string? dateText) || dateText is null)
         {
             return false;
         }
 
-        return TryParseIsoLikeDate(dateObj.ToString(), out date);
+        return TryParseIsoLikeDate(dateText, out date);
     }
 
     private static bool TryParseIsoLikeDate(string? value, out LocalDate date)
