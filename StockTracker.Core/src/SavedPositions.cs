@@ -69,13 +69,11 @@ namespace StockTracker
                 // the same settings.
                 if (_jsonOpts is null)
                 {
-                    var opts = new JsonSerializerOptions
+                    _jsonOpts = new JsonSerializerOptions
                     {
                         IgnoreReadOnlyProperties = true,
                         WriteIndented = true
                     }.ConfigureForNodaTime(NodaTime.DateTimeZoneProviders.Tzdb);
-
-                    _jsonOpts = opts;
                 }
 
                 return _jsonOpts;
