@@ -216,9 +216,9 @@ internal sealed class UpdateCoordinator
             return;
         }
 
-        string install = this.installerLauncher.Launch(installerPath, availableVersion);
-        UpdaterLog.Write($"Started msiexec. MSI log: {install}");
-        Trace.WriteLine($"Started StockTracker installer. MSI log: {install}");
+        string installLogPath = this.installerLauncher.Launch(installerPath, availableVersion);
+        UpdaterLog.Write($"Started msiexec. MSI log: {installLogPath}");
+        Trace.WriteLine($"Started StockTracker installer. MSI log: {installLogPath}");
     }
 
     /// <summary>
