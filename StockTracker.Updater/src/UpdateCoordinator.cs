@@ -237,8 +237,7 @@ internal sealed class UpdateCoordinator
                 return true;
             }
 
-            // The message text repeats StockTrackerCloseWait and must be kept in step with it.
-            UpdaterLog.Write("StockTracker is still running after the 15-second close wait.");
+            UpdaterLog.Write($"StockTracker is still running after the {StockTrackerCloseWait.TotalSeconds}-second close wait.");
             var waitWindow = new StockTrackerCloseWaitWindow();
             bool? keepWaiting = waitWindow.ShowDialog();
             // Closing the wait window by any means other than choosing to keep waiting cancels the
