@@ -25,7 +25,7 @@ public class CommandExportPositionsCsv : CommandBase
                 // for .csv.
                 string defaultName = Path.GetFileNameWithoutExtension(currentFile);
                 string initialDirectory = PositionsDialogDirectory.GetInitialDirectory(currentFile);
-                SaveFileDialog openFileDialog = new SaveFileDialog()
+                SaveFileDialog saveFileDialog = new SaveFileDialog()
                 {
                     DefaultDirectory = initialDirectory,
                     InitialDirectory = initialDirectory,
@@ -33,9 +33,9 @@ public class CommandExportPositionsCsv : CommandBase
                     DefaultExt = ".csv",
                     Filter = "CSV files (.csv)|*.csv"
                 };
-                if (openFileDialog.ShowDialog().GetValueOrDefault())
+                if (saveFileDialog.ShowDialog().GetValueOrDefault())
                 {
-                    Model.ExportPositionsCsv(openFileDialog.FileName);
+                    Model.ExportPositionsCsv(saveFileDialog.FileName);
                 }
             }
             catch(Exception ex)

@@ -56,22 +56,22 @@ public class CommandSavePositionsAs : CommandBase
     {
         Trace.WriteLine("Save Positions As");
         Utils.DoOnUIThread(() => {
-            SaveFileDialog openFileDialog = new SaveFileDialog();
+            SaveFileDialog saveFileDialog = new SaveFileDialog();
             string currentFile = Model.PositionsFilePath;
             // A null file name from Path.GetFileName becomes an empty string, leaving the dialog's
             // name box blank.
             string fileName = Path.GetFileName(currentFile) ?? string.Empty;
             string initialDirectory = PositionsDialogDirectory.GetInitialDirectory(currentFile);
 
-            openFileDialog.DefaultDirectory = initialDirectory;
-            openFileDialog.InitialDirectory = initialDirectory;
-            openFileDialog.FileName = fileName;
-            openFileDialog.DefaultExt = ".json";
-            openFileDialog.Filter = "Json documents (.json)|*.json";
+            saveFileDialog.DefaultDirectory = initialDirectory;
+            saveFileDialog.InitialDirectory = initialDirectory;
+            saveFileDialog.FileName = fileName;
+            saveFileDialog.DefaultExt = ".json";
+            saveFileDialog.Filter = "Json documents (.json)|*.json";
 
-            if (openFileDialog.ShowDialog().GetValueOrDefault())
+            if (saveFileDialog.ShowDialog().GetValueOrDefault())
             {
-                string positionsFilePath = openFileDialog.FileName;
+                string positionsFilePath = saveFileDialog.FileName;
                 Model.SavePositionsAs(positionsFilePath);
             }
         });
