@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                ((IDisposable)vm).Dispose();
+                vm.Dispose();
             }
             catch (Exception)
             {
