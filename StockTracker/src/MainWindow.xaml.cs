@@ -15,11 +15,11 @@ public partial class MainWindow : Window
     private HwndSource? messageSource;
     private System.Windows.Controls.ListViewItem? pendingContextMenuItem;
 
-    public MainWindow(MainWindowViewModel v)
+    public MainWindow(MainWindowViewModel viewModel)
     {
         InitializeComponent();
 
-        vm = v;
+        vm = viewModel;
         DataContext = vm;
 
         RestoreStatusAreaHeightFromSettings();
