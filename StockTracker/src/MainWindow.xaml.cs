@@ -217,7 +217,7 @@ public partial class MainWindow : Window
         vm.SelectedPosition = position;
     }
 
-    private void OnTexblockUpdated(object sender, DataTransferEventArgs e)
+    private void OnTextBlockUpdated(object sender, DataTransferEventArgs e)
     {
         scroller.ScrollToEnd();
     }
