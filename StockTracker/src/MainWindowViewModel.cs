@@ -51,8 +51,7 @@ namespace StockTracker
          // Sorting is applied to the default view of the model's collection, so any control bound
          // to that collection shares this order. No selection exists yet, so nothing is restored
          // here.
-         ICollectionView view = CollectionViewSource.GetDefaultView(Model.Positions);
-         _positionsView = view;
+         _positionsView = CollectionViewSource.GetDefaultView(Model.Positions);
          ApplyPositionSort(DefaultPositionSortKey, ListSortDirection.Ascending);
 
          FetchPricesCommand = new CommandFetchPrices(Model);
