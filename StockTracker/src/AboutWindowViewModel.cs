@@ -29,7 +29,7 @@ public class AboutWindowViewModel : INotifyPropertyChanged, IDisposable {
     public string AvailableVersionDownloadUrl => model.AvailableVersionDownloadUrl;
     public string AndroidAvailableVersion => model.AvailableAndroidVersion?.ToString() ?? "Checking...";
     public string AndroidCompanionAppUrl => model.AvailableAndroidVersionDownloadUrl;
-    public string StorePageUrl => "https://store.example/b/product";
+    public string StorePageUrl => DataModel.StorePageUrl;
     public string VersionChangesDocumentUri => HelpDocumentation.VersionChangesDocumentUri;
     public bool IsUpdateAvailable => model.IsUpdateAvailable;
     public string UpdateAvailableBadgeTooltip => "StockTracker " + AvailableVersion + " is available. Click to open the updater.";

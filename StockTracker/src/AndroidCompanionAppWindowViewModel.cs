@@ -13,7 +13,7 @@ namespace StockTracker
 		{
 			// A null, empty or whitespace URL falls back to the built-in download link.
 			this.androidAppUrl = string.IsNullOrWhiteSpace(androidAppUrl)
-				? "https://downloads.example/StockTracker/com.example.stocktracker.android-Signed.apk"
+				? DataModel.AndroidCompanionAppUrl
 				: androidAppUrl;
 			OpenUrlCommand = new CommandOpenUrl();
 			// Built once in the constructor, so the image always matches the URL fixed above.
