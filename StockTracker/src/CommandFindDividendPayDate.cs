@@ -24,7 +24,7 @@ public class CommandFindDividendPayDate : CommandBase
 	public override bool CanExecute(object? parameter)
 	{
 		var pos = GetPosition(parameter);
-		// Only Yahoo-quoted positions qualify, and only one lookup may run at a time.
+		// Only stock positions qualify, and only one lookup may run at a time.
 		return pos != null && pos.QuoteType == QuoteProviderType.Stock && !Model.IsDividendPayDateLookupInProgress;
 	}
 

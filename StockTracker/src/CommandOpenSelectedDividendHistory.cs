@@ -4,7 +4,7 @@ using System.Windows;
 namespace StockTracker;
 
 /// <summary>
-/// Opens the dividend history page for a Yahoo-quoted position.
+/// Opens the dividend history page for a stock position.
 /// </summary>
 public class CommandOpenSelectedDividendHistory : CommandBase
 {

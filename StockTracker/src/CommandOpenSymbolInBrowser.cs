@@ -4,7 +4,7 @@ using System.Windows;
 namespace StockTracker;
 
 /// <summary>
-/// Opens a quote page: Coinbase-quoted positions go to a crypto price page, all others to the Yahoo
+/// Opens a quote page: crypto positions go to a crypto price page, all others to the Yahoo
 /// quote page.
 /// </summary>
 public class CommandOpenSymbolInBrowser : CommandBase

@@ -311,7 +311,7 @@ internal static class PortfolioChartDataBuilder
 
     /// <summary>
     /// Places one bar per holding at integer x positions 0, 1, 2, so the bars line up with
-    /// CategoryLabels by index. The formatter is not used here; the tooltip comes wholly from
+    /// Symbols by index. The formatter is not used here; the tooltip comes wholly from
     /// tooltipBuilder.
     /// </summary>
     private static PortfolioChartData BuildSingleBarChart(
@@ -423,7 +423,7 @@ internal static class PortfolioChartDataBuilder
                 var seriesDefinition = series[seriesIndex];
                 var value = seriesDefinition.ValueSelector(holdings[holdingIndex]);
                 // Holding index is the category centre, so grouped bars stay aligned with the same
-                // CategoryLabels as single bars.
+                // Symbols as single bars.
                 var position = holdingIndex + ((seriesIndex - offsetCenter) * offsetStep);
                 bars.Add(new PortfolioChartBar(
                     holdings[holdingIndex].Symbol,
