@@ -3,8 +3,8 @@ using System.Diagnostics;
 namespace StockTracker;
 
 /// <summary>
-/// Useage:  FileDownloader fileDownloader = new FileDownloader();
-///          await downloader.DownloadFileAsync(FileUrl, localPath);
+/// Usage:  FileDownloader fileDownloader = new FileDownloader();
+///         await fileDownloader.DownloadFileAsync(FileUrl, localPath);
 /// </summary>
 class FileDownloader
 {
